@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -95,7 +96,7 @@ namespace auto
                 ShowStatus($"本地版本: {localVersion}", false);
 
                 ShowStatus("检查服务器版本...", false);
-                string json = await DownloadStringAsync("https://updates.example/v.txt");
+                string json = await DownloadStringAsync(ConfigurationManager.AppSettings["versionUrl"]);
                 var remoteInfo = JsonConvert.DeserializeObject<VersionInfo>(json);
                 double remoteVersion = remoteInfo.v;
                 ShowStatus($"远程版本: {remoteVersion}", false);
