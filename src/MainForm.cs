@@ -181,9 +181,7 @@ namespace auto
             {
                 try
                 {
-                    var handler = new HttpClientHandler();
-
-                    using (var httpClient = new HttpClient(handler))
+                    using (var httpClient = new HttpClient(new HttpClientHandler()))
                     {
                         httpClient.Timeout = TimeSpan.FromSeconds(30);
                         using (var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
@@ -337,8 +335,7 @@ namespace auto
                 }
                 if (inDouyinSection && line.StartsWith("vesion=", StringComparison.OrdinalIgnoreCase))
                 {
-                    string valStr = line.Substring(7).Trim();
-                    if (double.TryParse(valStr, out double ver))
+                    if (double.TryParse(line.Substring(7).Trim(), out double ver))
                         return ver;
                     else
                         throw new FormatException("版本号格式错误，应为数字");
@@ -427,8 +424,7 @@ namespace auto
                 while ((entry = zipStream.GetNextEntry()) != null)
                 {
                     if (entry.IsDirectory) continue;
-                    string fileName = entry.Name;
-                    string fullPath = Path.GetFullPath(Path.Combine(baseDir, fileName));
+                    string fullPath = Path.GetFullPath(Path.Combine(baseDir, entry.Name));
                     if (!fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) continue;
                     string dir = Path.GetDirectoryName(fullPath);
                     if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
